@@ -68,11 +68,12 @@ namespace UnityEngine
             if (original is GameObject || original is Component)
             {
                 var root = original as GameObject ?? (original as Component).gameObject;
-                root.CopyTree(map);
+                root.CopyTree(map).name += "(Clone)";
                 foreach (var c in map.Values.OfType<Component>().Where(c => !(c is Transform)).ToList()) Repoint(c, map);
                 return (T)map[original];
             }
             var copy = (Object)original.MemberwiseClone();
+            copy.name += "(Clone)";
             map[original] = copy;
             Repoint(copy, map);
             return (T)copy;
