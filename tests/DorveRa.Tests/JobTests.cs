@@ -147,7 +147,7 @@ namespace DorveRa.Tests
         public void ButcherCraftAddsExtrasPerInputUsedAndNoneWhenBlocked()
         {
             Host.Boot(null, null, ButcherPlugin.GardenGuid + "=1.0.0");
-            Assert.Equal("vm_BoarChopx4,vm_BoarHamx1,vm_Bonesx2", Host.Craft("Recipe_vm_BoarChop", 2, "vm_BoarHam:3"));
+            Assert.Equal("vm_BoarChopx4,vm_BoarHamx1,vm_Bonesx4", Host.Craft("Recipe_vm_BoarChop", 2, "vm_BoarHam:5"));
             Assert.Equal("vm_BoarChopx1", Host.Craft("Recipe_vm_BoarChop", 1, "vm_BoarChop:1"));
             Assert.Equal("vm_MeatPiex1", Host.Craft("Recipe_vm_MeatPie", 1, "vm_Venison:1", "CookedMeat:1"));
         }
