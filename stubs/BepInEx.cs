@@ -179,7 +179,8 @@ namespace BepInEx.Configuration
                 foreach (var g in entries.GroupBy(e => e.Section))
                 {
                     w.WriteLine($"[{g.Key}]");
-                    foreach (var e in g) w.WriteLine($"\n## {e.Description?.Description}\n{e.Key} = {e.Text}\n");
+                    foreach (var e in g) w.WriteLine($"\n## {e.Description?.Description}\n{e.Key} = {e.Text}");
+                    w.WriteLine();
                 }
         }
     }
