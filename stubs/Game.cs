@@ -3,8 +3,8 @@
  * members DorveRa and its kit call, each doing the plain work the plug-in relies on. Creatures
  * roll their own drops, the cooking station keeps its slots in its ZDO and cooks as game time
  * passes, crafting consumes the recipe's inputs and adds its product. Vanilla.Load builds the few
- * vanilla prefabs that the plug-in clones or names into ObjectDB and ZNetScene, with blank
- * meshes and materials.
+ * vanilla prefabs that the plug-in clones or names, and the meats its drop rows match on, into
+ * ObjectDB and ZNetScene, with blank meshes and materials.
  */
 using System;
 using System.Collections.Generic;
@@ -385,7 +385,8 @@ public static class Vanilla
     {
         ObjectDB.instance = new ObjectDB();
         ZNetScene.instance = new ZNetScene();
-        foreach (var n in new[] { "RawMeat", "CookedMeat", "SwordIron", "Club", "Coal", "Wood", "AxeStone", "LeatherScraps" })
+        foreach (var n in new[] { "RawMeat", "CookedMeat", "SwordIron", "Club", "Coal", "Wood", "AxeStone", "LeatherScraps",
+            "DeerMeat", "NeckTail", "TrollHide", "BjornMeat", "ChickenMeat", "WolfMeat", "LoxMeat", "AsksvinMeat", "VoltureMeat" })
         {
             var go = Model(n, Solid);
             go.AddToAsset<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + n.ToLowerInvariant();
