@@ -166,19 +166,19 @@ namespace DorveRa
             {
                 // Active is false after a stand-down or a missing bundle.
                 if (!MenuKit.Active || !ButcherPlugin.DropsEnabled.Value || __result == null) return;
-                string go = Utils.GetPrefabName(__instance.gameObject.name);
+                string name = Utils.GetPrefabName(__instance.gameObject.name);
                 var ch = __instance.GetComponent<Character>();
                 // The level passed on is zero-based: level 1 gives 0 and level 3 gives 2. A drop
                 // holder without a Character counts as level 0.
-                int pl = ch ? Mathf.Max(0, ch.GetLevel() - 1) : 0;
+                int lv = ch ? Mathf.Max(0, ch.GetLevel() - 1) : 0;
                 foreach (var d in MenuData.Drops)
                 {
                     // Egg rules are handled only by ButcherEggDrops.
-                    if (d.Match.StartsWith("egg:") || !Matches(d.Match, go, d.Flags)) continue;
+                    if (d.Match.StartsWith("egg:") || !Matches(d.Match, name, d.Flags)) continue;
                     // A rule whose item was never registered is skipped without a log entry.
                     if (!MenuItems.ItemPrefabs.TryGetValue(d.Item, out var prefab)) continue;
-                    int n = MenuRoll.Roll(d, pl, ButcherPlugin.DropChanceScale.Value);
-                    if (ButcherPlugin.VerboseLog.Value) ButcherPlugin.Log.LogInfo($"Butcher insect drop {go} L{pl + 1} {d.Item}: {n}");
+                    int n = MenuRoll.Roll(d, lv, ButcherPlugin.DropChanceScale.Value);
+                    if (ButcherPlugin.VerboseLog.Value) ButcherPlugin.Log.LogInfo($"Butcher insect drop {name} L{lv + 1} {d.Item}: {n}");
                     // A zero roll adds nothing. Each matching rule adds its own entry, so two
                     // rules for one item give two stacks.
                     if (n > 0) __result.Add(new KeyValuePair<GameObject, int>(prefab, n));
@@ -201,9 +201,9 @@ namespace DorveRa
             try
             {
                 if (!MenuKit.Active || !ButcherPlugin.DropsEnabled.Value || !ButcherPlugin.MinionsLoaded || !ButcherPlugin.InsectDrops.Value) return;
-                string go = Utils.GetPrefabName(__instance.gameObject.name);
+                string name = Utils.GetPrefabName(__instance.gameObject.name);
                 // "Egg" is matched case-sensitively here, unlike the rule matching above.
-                if (!go.StartsWith("GM_") || go.IndexOf("Egg", StringComparison.Ordinal) < 0) return;
+                if (!name.StartsWith("GM_") || name.IndexOf("Egg", StringComparison.Ordinal) < 0) return;
                 // Only the first rule whose Match is exactly "egg:*" is used, and only its Item
                 // and Chance are read.
                 var rule = MenuData.Drops.FirstOrDefault(d => d.Match == "egg:*");
