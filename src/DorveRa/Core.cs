@@ -142,7 +142,7 @@ namespace DorveRa
         /// Adds every matching drop row's roll to the list the game built, scaled by the
         /// creature's level.
         /// </summary>
-        [HarmonyLib.HarmonyPriority(Priority.Last)]
+        [HarmonyPriority(Priority.Last)]
         private static void Postfix(CharacterDrop __instance, List<KeyValuePair<GameObject, int>> __result)
         {
             try
@@ -181,8 +181,8 @@ namespace DorveRa
         /// <summary>
         /// Reads the GUI's private current recipe, which is not exposed publicly.
         /// </summary>
-        private static readonly HarmonyLib.AccessTools.FieldRef<InventoryGui, Recipe> CraftRecipe =
-            HarmonyLib.AccessTools.FieldRefAccess<InventoryGui, Recipe>("m_craftRecipe");
+        private static readonly AccessTools.FieldRef<InventoryGui, Recipe> CraftRecipe =
+            AccessTools.FieldRefAccess<InventoryGui, Recipe>("m_craftRecipe");
 
         private static void Prefix(InventoryGui __instance, Player player, out KeyValuePair<RecipeRow, int> __state)
         {

@@ -35,13 +35,13 @@ namespace DorveRa
     internal static class ButcherInsectDrops
     {
         // Biome word in a Minions name -> home-biome tier. Checked before the family-name fallback.
-        private static readonly System.ValueTuple<string, int>[] BiomeWords =
+        private static readonly (string, int)[] BiomeWords =
         {
             ("Frost", 8), ("Ash", 7), ("Mist", 6), ("Heath", 5), ("Crag", 4), ("Bog", 3), ("Dark", 2), ("Meadow", 1),
         };
 
         // Family -> home-biome tier for the direct drop gate (family-name fallback).
-        private static readonly System.ValueTuple<string, int>[] FamilyHome =
+        private static readonly (string, int)[] FamilyHome =
         {
             ("Maurr", 1), ("Thraell", 1), ("Vafa", 1), ("Broddr", 1), ("Byfluga", 1), ("Molfluga", 1),
             ("Spretta", 1), ("Eisi", 1),

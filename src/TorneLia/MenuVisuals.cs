@@ -365,7 +365,7 @@ namespace TorneLia
             // An id with no size row is left untouched and reports 1.
             if (!MenuData.Scales.TryGetValue(id, out var row)) return 1f;
             float f = FitTo(vis, table ? row.Table : row.Drop);
-            if (MenuKit.Verbose.Invoke()) MenuKit.Log.LogInfo($"{MenuKit.ModName} size {id}{(table ? " (table)" : "")}: x{f:0.00}");
+            if (MenuKit.Verbose()) MenuKit.Log.LogInfo($"{MenuKit.ModName} size {id}{(table ? " (table)" : "")}: x{f:0.00}");
             return f;
         }
 
