@@ -1,5 +1,5 @@
 /*
- * One test a job of the plan, each through the plug-in as the loader and the game join it.
+ * One test for each job the mod does, each through the plug-in as the loader and the game join it.
  */
 using System.IO;
 using System.Linq;
